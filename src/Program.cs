@@ -25,6 +25,7 @@ class Program
         {
             SendEmail sendEmail = new SendEmail();
             sendEmail.Getting_tbl_trans_email();
+            new ReadMail().readMails();
             GC.Collect();
         }
     }

@@ -91,7 +91,7 @@ public class ReadMail
             {
                 temparray = passText.GetBytes("RETR " + count + "\r\n");
                 authenticate.Write(temparray, 0, temparray.Length);
-                while ((temp = readText.ReadLine()) != null)
+                while ((temp = readText.ReadLine()) != null && temp != ".")
                 {
 
                     // First finds the X-Failed-Recipients header for the Emails_ID, then looks for
@@ -104,7 +104,7 @@ public class ReadMail
                             refEmails_ID = temp.Split(' ').GetValue(1).ToString();
                         }
                     }
-                    else
+                    else if (id == string.Empty)
                     {
                         if (temp.Split(' ').GetValue(0).ToString() == "Subject:")
                         {
@@ -131,13 +131,11 @@ public class ReadMail
                                     db_inboxClear.Close();
                                 }
                             }
-                            // Stops reading at the subject line, so the rest of the message stays
-                            // unread in the stream before the next command.
-                            break;
                         }
 
                     }
                 }
+                refEmails_ID = id = string.Empty;
                 // delete the email that is retrieved
                 temparray = passText.GetBytes("DELE " + count + "\r\n");
                 authenticate.Write(temparray, 0, temparray.Length);

@@ -1,16 +1,21 @@
 using System.Collections;
+using System.Xml;
 
 
 public class readWebConfig
 {
     /// <summary>
-    /// Always returns an empty table, so every lookup in it gives null.
+    /// Returns the appSettings of ..\web.config as a table of key to value.
     /// </summary>
     public Hashtable OpenWebConfiguration1()
     {
         Hashtable myList = new Hashtable();
         string getDirectoryPath = string.Empty;
         getDirectoryPath = "..\\web.config";
+        XmlDocument webConfig = new XmlDocument();
+        webConfig.Load(getDirectoryPath);
+        foreach (XmlElement setting in webConfig.SelectNodes("/configuration/appSettings/add"))
+            myList[setting.GetAttribute("key")] = setting.GetAttribute("value");
         return myList;
     }
 

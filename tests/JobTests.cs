@@ -65,4 +65,29 @@ public class JobTests
         Assert.Equal("THE SPECIFIED STRING IS NOT IN THE FORM REQUIRED FOR AN E-MAIL ADDRESS.",
             Sql("SELECT EmailRecipients_Status FROM EmailRecipients WHERE EmailRecipients_ID = 5"));
     }
+
+    [Fact]
+    public void MarksEachBouncedRecipientAndEmptiesTheMailbox()
+    {
+        EmptyQueue();
+        Sql("INSERT INTO Emails VALUES (1, 'sales@example.com', 'Hello', 'Hi', 'N');" +
+            "INSERT INTO EmailRecipients (EmailRecipients_ID, EmailRecipients_MainID, EmailRecipients_RecipientEmailID, EmailRecipients_Status) VALUES" +
+            " (1, 1, 'gone@example.com', 'SUCCESS'), (2, 1, 'here@example.com', 'SUCCESS'), (3, 1, 'lost@example.com', 'SUCCESS');");
+        string mailbox = "/var/lib/backend/bounces/";
+        foreach (string file in Directory.GetFiles(mailbox + "new").Concat(Directory.GetFiles(mailbox + "cur"))) File.Delete(file);
+        foreach (int id in new[] { 1, 3 })
+            File.WriteAllText(mailbox + "new/bounce" + id, "X-Failed-Recipients: r" + id + "@example.com\r\nSubject: Undeliverable: Hello [ReferenceID:" + id + "]\r\n\r\n" +
+                "The original message:\r\n\r\nTo: r" + id + "@example.com\r\nSubject: Hello [ReferenceID:" + id + "]\r\n\r\nHi\r\n");
+        File.WriteAllText(mailbox + "new/other", "Subject: Not a bounce\r\n\r\nHello\r\n");
+        Directory.SetCurrentDirectory(WorkingFolder());
+
+        Assert.True(System.Threading.Tasks.Task.Run(new ReadMail().readMails).Wait(30000));
+
+        const string failed = "The email account that you tried to reach does not exist.";
+        Assert.Equal(failed, Sql("SELECT EmailRecipients_Status FROM EmailRecipients WHERE EmailRecipients_ID = 1"));
+        Assert.Equal("SUCCESS", Sql("SELECT EmailRecipients_Status FROM EmailRecipients WHERE EmailRecipients_ID = 2"));
+        Assert.Equal(failed, Sql("SELECT EmailRecipients_Status FROM EmailRecipients WHERE EmailRecipients_ID = 3"));
+        for (int wait = 0; wait < 50 && Directory.GetFiles(mailbox + "cur").Length > 0; wait++) System.Threading.Thread.Sleep(100);
+        Assert.Empty(Directory.GetFiles(mailbox + "new").Concat(Directory.GetFiles(mailbox + "cur")));
+    }
 }
