@@ -21,6 +21,9 @@ class Program
 
     public static void Main(string[] args)
     {
+        System.Timers.Timer stopTimer = new System.Timers.Timer(1000);
+        stopTimer.Elapsed += StopEmail;
+        stopTimer.Start();
         while (true)
         {
             SendEmail sendEmail = new SendEmail();
@@ -87,8 +90,7 @@ class Program
 			}
             DataTable dt1 = new DataTable();
             dt1 = dsMailsTestSentMails.Tables[0];
-            // Convert.ToInt16 throws for process IDs above 32767.
-            int processid = Convert.ToInt16(dt1.Rows[0]["appprocdetail_processid"]);
+            int processid = Convert.ToInt32(dt1.Rows[0]["appprocdetail_processid"]);
             Process requiredProc = Process.GetProcessById(processid);
             requiredProc.Kill();
             // With the connection files deleted, the next SendEmail call fails when it reads them.

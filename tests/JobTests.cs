@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -67,7 +68,7 @@ public class JobTests
     }
 
     [Fact]
-    public void MarksEachBouncedRecipientAndEmptiesTheMailbox()
+    public async System.Threading.Tasks.Task MarksEachBouncedRecipientAndEmptiesTheMailbox()
     {
         EmptyQueue();
         Sql("INSERT INTO Emails VALUES (1, 'sales@example.com', 'Hello', 'Hi', 'N');" +
@@ -81,7 +82,7 @@ public class JobTests
         File.WriteAllText(mailbox + "new/other", "Subject: Not a bounce\r\n\r\nHello\r\n");
         Directory.SetCurrentDirectory(WorkingFolder());
 
-        Assert.True(System.Threading.Tasks.Task.Run(new ReadMail().readMails).Wait(30000));
+        await System.Threading.Tasks.Task.Run(new ReadMail().readMails).WaitAsync(TimeSpan.FromSeconds(30));
 
         const string failed = "The email account that you tried to reach does not exist.";
         Assert.Equal(failed, Sql("SELECT EmailRecipients_Status FROM EmailRecipients WHERE EmailRecipients_ID = 1"));
@@ -89,5 +90,35 @@ public class JobTests
         Assert.Equal(failed, Sql("SELECT EmailRecipients_Status FROM EmailRecipients WHERE EmailRecipients_ID = 3"));
         for (int wait = 0; wait < 50 && Directory.GetFiles(mailbox + "cur").Length > 0; wait++) System.Threading.Thread.Sleep(100);
         Assert.Empty(Directory.GetFiles(mailbox + "new").Concat(Directory.GetFiles(mailbox + "cur")));
+    }
+
+    [Fact]
+    public void EndsTheRecordedProcessAndDeletesTheConnectionFilesWhenTheIntervalIsZero()
+    {
+        EmptyQueue();
+        object interval = Sql("SELECT appprocdetail_timeinterval FROM appprocdetail");
+        using Process recorded = Process.Start("sleep", "600");
+        Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = 60000, appprocdetail_processid = " + recorded.Id);
+        string folder = WorkingFolder();
+        string[] files = { Path.Combine(folder, Share + "web.txt"), Path.Combine(folder, Share + "web1.txt") };
+        using Process program = Process.Start(new ProcessStartInfo("dotnet", typeof(SendEmail).Assembly.Location) { WorkingDirectory = folder });
+        try
+        {
+            System.Threading.Thread.Sleep(3000);
+            Assert.False(recorded.HasExited);
+            Assert.All(files, file => Assert.True(File.Exists(file)));
+
+            Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = 0");
+
+            Assert.True(recorded.WaitForExit(10000));
+            for (int wait = 0; wait < 50 && files.Any(File.Exists); wait++) System.Threading.Thread.Sleep(100);
+            Assert.All(files, file => Assert.False(File.Exists(file)));
+        }
+        finally
+        {
+            program.Kill();
+            if (!recorded.HasExited) recorded.Kill();
+            Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = " + interval);
+        }
     }
 }
