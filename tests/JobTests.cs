@@ -26,11 +26,13 @@ public class JobTests
         return folder;
     }
 
-    static object Sql(string sql)
+    static object Sql(string sql, object value = null)
     {
         using var connection = new MySqlConnection(Connection);
         connection.Open();
-        return new MySqlCommand(sql, connection).ExecuteScalar();
+        var command = new MySqlCommand(sql, connection);
+        command.Parameters.AddWithValue("@value", value);
+        return command.ExecuteScalar();
     }
 
     static void EmptyQueue() => Sql("DELETE FROM EmailAttachment; DELETE FROM EmailRecipients; DELETE FROM Emails;");
@@ -98,7 +100,7 @@ public class JobTests
         EmptyQueue();
         object interval = Sql("SELECT appprocdetail_timeinterval FROM appprocdetail");
         using Process recorded = Process.Start("sleep", "600");
-        Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = 60000, appprocdetail_processid = " + recorded.Id);
+        Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = 60000, appprocdetail_processid = @value", recorded.Id);
         string folder = WorkingFolder();
         string[] files = { Path.Combine(folder, Share + "web.txt"), Path.Combine(folder, Share + "web1.txt") };
         using Process program = Process.Start(new ProcessStartInfo("dotnet", typeof(SendEmail).Assembly.Location) { WorkingDirectory = folder });
@@ -118,7 +120,7 @@ public class JobTests
         {
             program.Kill();
             if (!recorded.HasExited) recorded.Kill();
-            Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = " + interval);
+            Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = @value", interval);
         }
     }
 }
