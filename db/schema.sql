@@ -41,9 +41,9 @@ INSERT INTO SmtpSettings VALUES ('localhost', 2525, 'backend@localhost', 'backen
 -- The pause after a batch in milliseconds, and the process that StopEmail ends when the interval is 0.
 CREATE TABLE appprocdetail (
   appprocdetail_timeinterval INT NOT NULL,
-  appprocdetail_processid INT NOT NULL
+  appprocdetail_processid INT NULL
 );
-INSERT INTO appprocdetail VALUES (60000, 0);
+INSERT INTO appprocdetail VALUES (60000, NULL);
 
 DELIMITER //
 CREATE PROCEDURE getEmails()

@@ -40,8 +40,8 @@ class Program
     }
     static int alarmCounter = 0;
     /// <summary>
-    /// Kills the recorded process and deletes both connection files only when alarmCounter equals
-    /// the fetched interval.
+    /// Kills the recorded process and deletes both connection files only when alarmCounter, the
+    /// count of earlier calls, equals the fetched interval.
     /// </summary>
     public static void StopEmail(Object myObject, EventArgs myEventArgs)
     {
@@ -78,7 +78,7 @@ class Program
    }
         dt = dsInterval.Tables[0];
         time = (Convert.ToInt32(dt.Rows[0]["appprocdetail_timeinterval"]));
-        if (alarmCounter == time)
+        if (alarmCounter++ == time)
         {
             DataSet dsMailsTestSentMails = new DataSet();
             using (SqlConnection db_connectMain = new SqlConnection(connectionMain))

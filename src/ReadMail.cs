@@ -40,10 +40,10 @@ public class ReadMail
             POPPORT = Convert.ToInt32(htWebconfig["POPPORT"] as String);
             CredentialUserName = htWebconfig["CredentialUserName"] as String;
             CredentialPassword = htWebconfig["CredentialPassword"] as String;
-            TcpClient create = new TcpClient();
+            using TcpClient create = new TcpClient();
             create.Connect(POP,POPPORT);
 
-            SslStream authenticate = new SslStream(create.GetStream());
+            using SslStream authenticate = new SslStream(create.GetStream());
             authenticate.AuthenticateAsClient(POP);
 
             StreamWriter getText = new StreamWriter(authenticate);

@@ -16,7 +16,7 @@ public class mailSending
            string CredentialUserName, string CredentialPassword, string Disclaimer, bool Ssl, DataTable attachment, string AttachPath)
     {
         string status = "SUCCESS";
-        MailMessage mm = new MailMessage();
+        using MailMessage mm = new MailMessage();
         try
         {
             // The From argument is overwritten: the sender and reply-to are always the SMTP login
@@ -48,10 +48,10 @@ public class mailSending
 
             mm.Subject = Subject;
             mm.IsBodyHtml = true;
-            mm.Body = "<table width=\"100%\"><tr><td>" + Body + "</tr></td>" +
+            mm.Body = "<table width=\"100%\"><tr><td>" + Body + "</td></tr>" +
           "<tr><td style=\"font-family:Verdana;font-size:12px;padding-top:50px;\">" + Disclaimer.ToString() + "</td></tr></table>";
             mm.Priority = MailPriority.High;
-            SmtpClient smt = new SmtpClient();
+            using SmtpClient smt = new SmtpClient();
             // Int32.MaxValue milliseconds means a stalled server can block the sending loop for
             // about 24 days.
             smt.Timeout = Int32.MaxValue;

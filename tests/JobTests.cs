@@ -95,22 +95,20 @@ public class JobTests
     }
 
     [Fact]
-    public void EndsTheRecordedProcessAndDeletesTheConnectionFilesWhenTheIntervalIsZero()
+    public void EndsTheRecordedProcessAndDeletesTheConnectionFilesWhenTheCounterReachesTheInterval()
     {
         EmptyQueue();
         object interval = Sql("SELECT appprocdetail_timeinterval FROM appprocdetail");
         using Process recorded = Process.Start("sleep", "600");
-        Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = 60000, appprocdetail_processid = @value", recorded.Id);
+        Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = 4, appprocdetail_processid = @value", recorded.Id);
         string folder = WorkingFolder();
         string[] files = { Path.Combine(folder, Share + "web.txt"), Path.Combine(folder, Share + "web1.txt") };
         using Process program = Process.Start(new ProcessStartInfo("dotnet", typeof(SendEmail).Assembly.Location) { WorkingDirectory = folder });
         try
         {
-            System.Threading.Thread.Sleep(3000);
+            System.Threading.Thread.Sleep(2000);
             Assert.False(recorded.HasExited);
             Assert.All(files, file => Assert.True(File.Exists(file)));
-
-            Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = 0");
 
             Assert.True(recorded.WaitForExit(10000));
             for (int wait = 0; wait < 50 && files.Any(File.Exists); wait++) System.Threading.Thread.Sleep(100);
@@ -120,7 +118,7 @@ public class JobTests
         {
             program.Kill();
             if (!recorded.HasExited) recorded.Kill();
-            Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = @value", interval);
+            Sql("UPDATE appprocdetail SET appprocdetail_timeinterval = @value, appprocdetail_processid = NULL", interval);
         }
     }
 }
