@@ -38,7 +38,8 @@ CREATE TABLE SmtpSettings (
 );
 INSERT INTO SmtpSettings VALUES ('localhost', 2525, 'backend@localhost', 'backend', 'This e-mail was sent by Back end.', FALSE);
 
--- The pause after a batch in milliseconds, and the process that StopEmail ends when the interval is 0.
+-- The pause after a batch in milliseconds (also the count of StopEmail's calls at which it stops), and
+-- the process that StopEmail then ends; none is recorded at first.
 CREATE TABLE appprocdetail (
   appprocdetail_timeinterval INT NOT NULL,
   appprocdetail_processid INT NULL
