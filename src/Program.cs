@@ -80,16 +80,16 @@ class Program
         time = (Convert.ToInt32(dt.Rows[0]["appprocdetail_timeinterval"]));
         if (alarmCounter++ == time)
         {
-            DataSet dsMailsTestSentMails = new DataSet();
+            DataSet dsProcessId = new DataSet();
             using (SqlConnection db_connectMain = new SqlConnection(connectionMain))
             { 
             SqlCommand getProcessId = new SqlCommand("fetchprocessid", db_connectMain);
             getProcessId.CommandType = CommandType.StoredProcedure;
             SqlDataAdapter da = new SqlDataAdapter(getProcessId);
-            da.Fill(dsMailsTestSentMails);
+            da.Fill(dsProcessId);
 			}
             DataTable dt1 = new DataTable();
-            dt1 = dsMailsTestSentMails.Tables[0];
+            dt1 = dsProcessId.Tables[0];
             int processid = Convert.ToInt32(dt1.Rows[0]["appprocdetail_processid"]);
             Process requiredProc = Process.GetProcessById(processid);
             requiredProc.Kill();

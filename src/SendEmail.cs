@@ -40,7 +40,7 @@ public class SendEmail
                              Convert.FromBase64String(readText1));
         connectionMain = readText.ToString().Trim();
         connectionDefault = readText1.ToString().Trim();
-        DataSet dsMailsTestSentMails = new DataSet();
+        DataSet dsEmails = new DataSet();
 			int value = 0;
 			DataTable dt = new DataTable();
 		
@@ -50,20 +50,20 @@ public class SendEmail
         {
          using (SqlConnection db_connectMain = new SqlConnection(connectionMain))
          {
-          SqlCommand getMailsTestSentMails = new SqlCommand("getEmails", db_connectMain);
+          SqlCommand getEmails = new SqlCommand("getEmails", db_connectMain);
           SqlDataAdapter dataAdapter = new SqlDataAdapter();
-          dataAdapter.SelectCommand = getMailsTestSentMails;
+          dataAdapter.SelectCommand = getEmails;
           // The getEmails result must hold three tables in order: messages with recipient and SMTP
           // details, recipients, attachments; a missing table throws on the indexes below.
-          dataAdapter.Fill(dsMailsTestSentMails);
+          dataAdapter.Fill(dsEmails);
 			}
-          dv_emailRecipients = new DataView(dsMailsTestSentMails.Tables[1]);
-          dv_emailAttachment = new DataView(dsMailsTestSentMails.Tables[2]);
+          dv_emailRecipients = new DataView(dsEmails.Tables[1]);
+          dv_emailAttachment = new DataView(dsEmails.Tables[2]);
           temp = string.Empty;
           DataSet dsInterval = new DataSet();
-          if (dsMailsTestSentMails.Tables[0].Rows.Count > 0)
+          if (dsEmails.Tables[0].Rows.Count > 0)
           {
-            foreach (DataRow row in dsMailsTestSentMails.Tables[0].Rows)
+            foreach (DataRow row in dsEmails.Tables[0].Rows)
             {
               // Filters the recipient rows down to this e-mail's copy and blind-copy list, matched
               // on Emails_ID.
