@@ -40,21 +40,20 @@ public class ReadMail
             POPPORT = Convert.ToInt32(htWebconfig["POPPORT"] as String);
             CredentialUserName = htWebconfig["CredentialUserName"] as String;
             CredentialPassword = htWebconfig["CredentialPassword"] as String;
-            using TcpClient create = new TcpClient();
-            create.Connect(POP,POPPORT);
+            using TcpClient client = new TcpClient();
+            client.Connect(POP,POPPORT);
 
-            using SslStream authenticate = new SslStream(create.GetStream());
-            authenticate.AuthenticateAsClient(POP);
+            using SslStream sslStream = new SslStream(client.GetStream());
+            sslStream.AuthenticateAsClient(POP);
 
-            StreamWriter getText = new StreamWriter(authenticate);
-            StreamReader readText = new StreamReader(authenticate);
+            StreamReader readText = new StreamReader(sslStream);
 
             Byte[] temparray = new Byte[1024];
             ASCIIEncoding passText = new ASCIIEncoding();
 
 
             ////connection part
-            if (create.Connected)
+            if (client.Connected)
             {
                 //authenticate
                 response = readText.ReadLine();
@@ -66,18 +65,18 @@ public class ReadMail
             {
                 temp = "USER " + CredentialUserName + "\r\n";
                 temparray = passText.GetBytes(temp);
-                authenticate.Write(temparray, 0, temparray.Length);
+                sslStream.Write(temparray, 0, temparray.Length);
 
                 // Server replies to USER and PASS are read but not checked.
                 response = readText.ReadLine();
                 temp = "PASS " + CredentialPassword + "\r\n";
                 temparray = passText.GetBytes(temp);
-                authenticate.Write(temparray, 0, temparray.Length);
+                sslStream.Write(temparray, 0, temparray.Length);
                 response = readText.ReadLine();
 
                 //check mail count
                 temparray = passText.GetBytes("STAT\r\n");
-                authenticate.Write(temparray, 0, temparray.Length);
+                sslStream.Write(temparray, 0, temparray.Length);
             }
 
             // to get the mail count
@@ -90,7 +89,7 @@ public class ReadMail
             while (count > 0)
             {
                 temparray = passText.GetBytes("RETR " + count + "\r\n");
-                authenticate.Write(temparray, 0, temparray.Length);
+                sslStream.Write(temparray, 0, temparray.Length);
                 while ((temp = readText.ReadLine()) != null && temp != ".")
                 {
 
@@ -138,13 +137,13 @@ public class ReadMail
                 refEmails_ID = id = string.Empty;
                 // delete the email that is retrieved
                 temparray = passText.GetBytes("DELE " + count + "\r\n");
-                authenticate.Write(temparray, 0, temparray.Length);
+                sslStream.Write(temparray, 0, temparray.Length);
                 count--;
             }
 
             // exit the email thats read
             temparray = passText.GetBytes("QUIT\r\n");
-            authenticate.Write(temparray, 0, temparray.Length);
+            sslStream.Write(temparray, 0, temparray.Length);
         }
 
 
