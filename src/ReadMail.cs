@@ -32,7 +32,7 @@ public class ReadMail
             string CredentialPassword = string.Empty;
             readWebConfig readConfig = new readWebConfig();
            
-            Hashtable htWebconfig = readConfig.OpenWebConfiguration1();
+            Hashtable htWebconfig = readConfig.OpenWebConfiguration();
 
             POP = htWebconfig["POP"] as String;
             DBConnectionDefault = htWebconfig["DBConnectionDefault"] as String;

@@ -65,7 +65,7 @@ public class mailSending
             // affects every TLS connection in the process.
             if (ValidateServerCertificate == null)
                 ValidateServerCertificate = new
-                   RemoteCertificateValidationCallback(someMethod);
+                   RemoteCertificateValidationCallback(AcceptValidCertificate);
             ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
             smt.Send(mm);
         }
@@ -77,7 +77,7 @@ public class mailSending
 
     }
     private static RemoteCertificateValidationCallback ValidateServerCertificate;
-    private static bool someMethod(object s, X509Certificate certificate, X509Chain chain,
+    private static bool AcceptValidCertificate(object s, X509Certificate certificate, X509Chain chain,
                               SslPolicyErrors sslPolicyErrors)
     {
         // Accepts the server certificate only when validation reported no errors.

@@ -7,7 +7,7 @@ public class readWebConfig
     /// <summary>
     /// Returns the appSettings of ..\web.config as a table of key to value.
     /// </summary>
-    public Hashtable OpenWebConfiguration1()
+    public Hashtable OpenWebConfiguration()
     {
         Hashtable myList = new Hashtable();
         string getDirectoryPath = string.Empty;
