@@ -61,12 +61,12 @@ class Program
         temp = File.ReadAllText(filePath2);
         temp = System.Text.Encoding.Unicode.GetString(
                              Convert.FromBase64String(temp));
-         connectionMain = temp.ToString().Trim();
+         connectionMain = temp.Trim();
 
         string temp2 = File.ReadAllText(path2);
         temp2 = System.Text.Encoding.Unicode.GetString(
                             Convert.FromBase64String(temp2));
-        connectionDefault = temp2.ToString().Trim();
+        connectionDefault = temp2.Trim();
 
         DataSet dsInterval = new DataSet();
    using (SqlConnection db_connectMain = new SqlConnection(connectionMain))

@@ -110,12 +110,12 @@ public class ReadMail
                             strSubject = temp.Split(' ');
                             // The reference must be the last space-separated word, e.g.
                             // "[ReferenceID:42]" gives 42.
-                            id = strSubject[strSubject.Length - 1].ToString();
+                            id = strSubject[strSubject.Length - 1];
                                 if (id.Split(':').GetValue(0).ToString() == "[ReferenceID")
                                 {
                                     refEmailRecepients_ID = id.Split(':').GetValue(1).ToString();
                                     strSubject = refEmailRecepients_ID.Split(']');
-                                    refEmailRecepients_ID = strSubject[0].ToString();
+                                    refEmailRecepients_ID = strSubject[0];
                                 using (SqlConnection db_inboxClear = new SqlConnection(DBConnectionDefault))
                                 {
                                     SqlCommand updateEmailFailure = new SqlCommand("UpdateEmailsStatus", db_inboxClear);

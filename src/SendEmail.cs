@@ -38,15 +38,15 @@ public class SendEmail
         string readText1 = File.ReadAllText(path2);
         readText1 = System.Text.Encoding.Unicode.GetString(
                              Convert.FromBase64String(readText1));
-        connectionMain = readText.ToString().Trim();
-        connectionDefault = readText1.ToString().Trim();
+        connectionMain = readText.Trim();
+        connectionDefault = readText1.Trim();
         DataSet dsEmails = new DataSet();
 			int value = 0;
 			DataTable dt = new DataTable();
 		
         // With an empty main connection string nothing is sent and there is no sleep, so the
         // caller's loop spins immediately.
-        if (connectionMain.ToString() != "")
+        if (connectionMain != "")
         {
          using (SqlConnection db_connectMain = new SqlConnection(connectionMain))
          {

@@ -43,7 +43,7 @@ public class mailSending
             {
                 // Every attachment is labelled application/zip whatever its content; paths are
                 // AttachPath plus the stored relative path.
-                mm.Attachments.Add(new Attachment(AttachPath.ToString().Trim() + dr["EmailAttachment_Path"].ToString().Trim(), "application/zip"));
+                mm.Attachments.Add(new Attachment(AttachPath.Trim() + dr["EmailAttachment_Path"].ToString().Trim(), "application/zip"));
             }
 
             mm.Subject = Subject;
